@@ -1,0 +1,12 @@
+namespace com.intermec.SmartSystem
+{
+	/// <summary>
+	/// Has no members; constructing it does nothing.
+	/// </summary>
+	class BridgeMib
+	{
+		public BridgeMib()
+		{
+		}
+	}
+}
