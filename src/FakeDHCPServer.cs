@@ -577,6 +577,12 @@ namespace com.intermec.SmartSystem
                     // it is possible to have multiple IP addresses configured on one network interface
                     foreach (UnicastIPAddressInformation addr in ip_properties.UnicastAddresses)
                     {
+                        // IPv6 addresses can't be bound by an IPv4 socket
+                        if (addr.Address.AddressFamily != AddressFamily.InterNetwork)
+                        {
+                            continue;
+                        }
+
                         // create the socket
                         Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         // the bind address is the address for the network interface
@@ -751,7 +757,8 @@ namespace com.intermec.SmartSystem
                         if (!addressAssignmentTable[clientID].inProgress)
                         {
                             // send back the address already assigned to this client
-                            SendOffer(s, ep, packet, addressAssignmentTable[clientID].addr);
+                            SendOffer(s, new IPEndPoint(IPAddress.Broadcast, DHCP_CLIENT_PORT),
+                                      packet, addressAssignmentTable[clientID].addr);
                         }
                     }
                     else
@@ -778,7 +785,7 @@ namespace com.intermec.SmartSystem
                                 // ignored until its Request is acknowledged.
                                 da.inProgress = true;
 
-                                addressAssignmentTable.Add(clientID, da);
+                                addressAssignmentTable[clientID] = da;
 
                                 // Sent to broadcast because the client has no address yet and
                                 // cannot receive unicast.
@@ -1028,6 +1035,7 @@ namespace com.intermec.SmartSystem
             // Clients echo it in their Request, and that echo is checked in ProcessDhcpPacket.
             AddOption(optionsStream, DhcpOptions.ServerIdentifier, ((IPEndPoint)s.LocalEndPoint).Address.GetAddressBytes());
             optionsStream.WriteByte((byte)DhcpOptions.End);
+            WriteResponse(s, ep, packet, optionsStream.ToArray());
         }
 
         /// <summary>
@@ -1060,6 +1068,7 @@ namespace com.intermec.SmartSystem
             AddOption(optionsStream, DhcpOptions.IPAddressLeaseTime, uint.MaxValue);
             AddOption(optionsStream, DhcpOptions.ServerIdentifier, ((IPEndPoint)s.LocalEndPoint).Address.GetAddressBytes());
             optionsStream.WriteByte((byte)DhcpOptions.End);
+            WriteResponse(s, ep, packet, optionsStream.ToArray());
         }
 
         /// <summary>
@@ -1133,10 +1142,10 @@ namespace com.intermec.SmartSystem
 			// must already start with the cookie.
 			byte[] buffer = new byte[Marshal.SizeOf(dp)+options.Length];
 
-			GCHandle pinnedPacket = GCHandle.Alloc(dp, GCHandleType.Pinned);
+			GCHandle pinnedPacket = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 
 			IntPtr pPacket=pinnedPacket.AddrOfPinnedObject();
-			Marshal.Copy(pPacket, buffer, 0, Marshal.SizeOf(dp));
+			Marshal.StructureToPtr(dp, pPacket, false);
 		
 			pinnedPacket.Free();
 			Array.Copy(options, 0, buffer, Marshal.SizeOf(dp), options.Length);

@@ -10,7 +10,8 @@ namespace com.intermec.SmartSystem
     {
         private const string Usage =
             "usage: ApHandler chassis HOST COMMUNITY\n" +
-            "       ApHandler clients HOST COMMUNITY";
+            "       ApHandler clients HOST COMMUNITY\n" +
+            "       ApHandler dhcp [zeroconf]";
 
         static int Main(string[] args)
         {
@@ -46,6 +47,16 @@ namespace com.intermec.SmartSystem
                             entry.SoftwareVersion, entry.AssociationState,
                             entry.IpAddress.Length == 4 ? new IPAddress(entry.IpAddress).ToString() : BitConverter.ToString(entry.IpAddress));
                     }
+                    return 0;
+                }
+
+                if (args.Length >= 1 && args.Length <= 2 && args[0] == "dhcp" && (args.Length == 1 || args[1] == "zeroconf"))
+                {
+                    FakeDHCPServer server = new FakeDHCPServer(args.Length == 2);
+                    server.StartServer();
+                    Console.WriteLine("DHCP server started; press Enter to stop.");
+                    Console.ReadLine();
+                    server.StopServer();
                     return 0;
                 }
             }
