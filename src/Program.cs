@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Threading;
 
 namespace com.intermec.SmartSystem
 {
@@ -11,7 +12,8 @@ namespace com.intermec.SmartSystem
         private const string Usage =
             "usage: ApHandler chassis HOST COMMUNITY\n" +
             "       ApHandler clients HOST COMMUNITY\n" +
-            "       ApHandler dhcp [zeroconf]";
+            "       ApHandler dhcp [zeroconf]\n" +
+            "       ApHandler telnet HOST MATCH SEND [MATCH SEND]...";
 
         static int Main(string[] args)
         {
@@ -57,6 +59,26 @@ namespace com.intermec.SmartSystem
                     Console.WriteLine("DHCP server started; press Enter to stop.");
                     Console.ReadLine();
                     server.StopServer();
+                    return 0;
+                }
+
+                if (args.Length >= 4 && args.Length % 2 == 0 && args[0] == "telnet")
+                {
+                    TelnetChatter chatter = new TelnetChatter(args[1]);
+                    try
+                    {
+                        for (int i = 2; i < args.Length; i += 2)
+                        {
+                            chatter.MatchAndSendString(args[i], args[i + 1] + "\r\n");
+                        }
+                    }
+                    catch (ThreadInterruptedException)
+                    {
+                        // the reader thread keeps the process alive until the connection closes
+                        chatter.Close();
+                        throw;
+                    }
+                    // the chat goes on until the device closes the connection
                     return 0;
                 }
             }
