@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -15,59 +16,61 @@ namespace ApHandler.Tests
         [Fact]
         public void ChatRefusesTheDeviceOptionsAndAnswersItsPrompt()
         {
-            TcpListener device = new TcpListener(IPAddress.Loopback, 23);
-            device.Start();
-            try
+            Process chat = ChatWithDevice((stream, program) =>
             {
-                Process chat = ProgramProcess.Start("telnet", "127.0.0.1", "Username:", "admin");
-                using (TcpClient connection = device.AcceptTcpClient())
-                {
-                    NetworkStream stream = connection.GetStream();
-                    stream.ReadTimeout = 10000;
-                    // DONT ECHO, WILL SUPPRESS-GO-AHEAD, DO SUPPRESS-GO-AHEAD
-                    Assert.Equal(new byte[] { 255, 254, 1, 255, 251, 3, 255, 253, 3 }, Read(stream, 9));
+                // DONT ECHO, WILL SUPPRESS-GO-AHEAD, DO SUPPRESS-GO-AHEAD
+                Assert.Equal(new byte[] { 255, 254, 1, 255, 251, 3, 255, 253, 3 }, Read(stream, 9));
 
-                    // WILL ECHO and DO TERMINAL-TYPE are refused with DONT ECHO and WONT TERMINAL-TYPE
-                    stream.Write(new byte[] { 255, 251, 1, 255, 253, 24 });
-                    Assert.Equal(new byte[] { 255, 254, 1, 255, 252, 24 }, Read(stream, 6));
+                // WILL ECHO and DO TERMINAL-TYPE are refused with DONT ECHO and WONT TERMINAL-TYPE
+                stream.Write(new byte[] { 255, 251, 1, 255, 253, 24 });
+                Assert.Equal(new byte[] { 255, 254, 1, 255, 252, 24 }, Read(stream, 6));
 
-                    // TelnetChatter matches only text that arrives after MatchAndSendString is
-                    // called, so the device takes a moment before its prompt, as a real one does
-                    stream.Write(Encoding.ASCII.GetBytes("Welcome\r\n"));
-                    Thread.Sleep(500);
-                    stream.Write(Encoding.ASCII.GetBytes("Username: "));
-                    Assert.Equal("admin\r\n", Encoding.ASCII.GetString(Read(stream, 7)));
-                }
+                // TelnetChatter matches only text that arrives after MatchAndSendString is
+                // called, so the device takes a moment before its prompt, as a real one does
+                stream.Write(Encoding.ASCII.GetBytes("Welcome\r\n"));
+                Thread.Sleep(500);
+                stream.Write(Encoding.ASCII.GetBytes("Username: "));
+                Assert.Equal("admin\r\n", Encoding.ASCII.GetString(Read(stream, 7)));
+            });
 
-                Assert.True(chat.WaitForExit(10000), "the chat did not end when the device closed");
-                Assert.Equal(0, chat.ExitCode);
-                Assert.Contains("Received: Welcome", chat.StandardOutput.ReadToEnd());
-            }
-            finally
-            {
-                device.Stop();
-            }
+            Assert.True(chat.WaitForExit(10000), "the chat did not end when the device closed");
+            Assert.Equal(0, chat.ExitCode);
+            Assert.Contains("Received: Welcome", chat.StandardOutput.ReadToEnd());
         }
 
         [Fact]
         public void APromptThatNeverComesEndsTheChatWithExitCode1()
         {
-            TcpListener device = new TcpListener(IPAddress.Loopback, 23);
-            device.Start();
+            // the connection stays open: the program has to close it itself
+            Process chat = ChatWithDevice((stream, program) =>
+                Assert.True(program.WaitForExit(15000), "the chat did not give up"));
+
+            Assert.Equal(1, chat.ExitCode);
+            Assert.Contains("Timed out waiting for text match: Username:", chat.StandardError.ReadToEnd());
+        }
+
+        /// <summary>
+        /// Starts `telnet 127.0.0.1 Username: admin` against a device on 127.0.0.1:23 that plays
+        /// its part on the accepted connection, then closes it.
+        /// </summary>
+        private static Process ChatWithDevice(Action<NetworkStream, Process> device)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 23);
+            listener.Start();
             try
             {
                 Process chat = ProgramProcess.Start("telnet", "127.0.0.1", "Username:", "admin");
-                using (TcpClient connection = device.AcceptTcpClient())
+                using (TcpClient connection = listener.AcceptTcpClient())
                 {
-                    // the connection stays open: the program has to close it itself
-                    Assert.True(chat.WaitForExit(15000), "the chat did not give up");
+                    NetworkStream stream = connection.GetStream();
+                    stream.ReadTimeout = 10000;
+                    device(stream, chat);
                 }
-                Assert.Equal(1, chat.ExitCode);
-                Assert.Contains("Timed out waiting for text match: Username:", chat.StandardError.ReadToEnd());
+                return chat;
             }
             finally
             {
-                device.Stop();
+                listener.Stop();
             }
         }
 
