@@ -1176,7 +1176,7 @@ namespace com.intermec.SmartSystem
 
             for (int i = 0; i < address.Length; i++)
             {
-                if ((i % 1) == 0)
+                if ((i % 2) == 0)
                 {
                     p1 ^= address[i];
                 }

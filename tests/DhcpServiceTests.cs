@@ -24,11 +24,16 @@ namespace ApHandler.Tests
         public void ZeroconfServerOffersAcksAndRestoresTheAssignmentAfterARestart()
         {
             byte[] mac = FreshMac();
+            mac[5] = (byte)~mac[4];
 
             using (Socket client = ClientSocket())
             {
                 Process server = StartServer("dhcp", "zeroconf");
                 byte[] address = GetZeroconfOffer(client, mac);
+
+                // a client whose MAC holds the same bytes in other positions gets another address
+                byte[] swapped = { mac[0], mac[1], mac[2], mac[3], mac[5], mac[4] };
+                Assert.NotEqual(address, GetZeroconfOffer(client, swapped));
 
                 Send(client, Packet(mac, Request, ServerAddress));
                 AssertReply(Receive(client, 5000), Ack, address);
