@@ -7,8 +7,9 @@ using System.Threading;
 namespace com.intermec.SmartSystem
 {
 	/// <summary>
-	/// Telnet client on port 23 that refuses every option the server offers or requests and logs
-	/// each received line. A background thread reads bytes and drives a small state machine.
+	/// Telnet client on port 23 that asks for suppress-go-ahead, refuses every other option the
+	/// server offers or requests and logs each received line. A background thread reads bytes and
+	/// drives a small state machine.
 	/// </summary>
 	class TelnetChatter : TcpClient
 	{
@@ -56,7 +57,9 @@ namespace com.intermec.SmartSystem
 
 		private void HandleDo(byte option)
 		{
-			SendWont(option);
+			// The constructor offered suppress-go-ahead, so a DO for it is the server's agreement.
+			if (option != (byte)TelnetOptions.SuppressGoAhead)
+				SendWont(option);
 		}
 
 		private void HandleDont(byte option)
@@ -119,6 +122,13 @@ namespace com.intermec.SmartSystem
 						break;
 					}
 
+				default:
+					{
+						// Other commands, such as go-ahead or no-op, take no option byte.
+						RevertState();
+						break;
+					}
+
 			}
 		}
 
@@ -150,7 +160,9 @@ namespace com.intermec.SmartSystem
 				if (currentLine.ToString().Contains(matchString))
 				{
 					// The event stays set until a wait consumes it, so a match seen early still
-					// releases the next wait.
+					// releases the next wait. The match string is cleared first, so later bytes on
+					// the same line can't set the event again for the next wait.
+					matchString = null;
 					matchedEvent.Set();	
 				}
 			}
@@ -163,7 +175,9 @@ namespace com.intermec.SmartSystem
 
 		private void HandleWill(byte option)
 		{
-			SendDont(option);
+			// The constructor asked for suppress-go-ahead, so a WILL for it is the server's agreement.
+			if (option != (byte)TelnetOptions.SuppressGoAhead)
+				SendDont(option);
 		}
 
 		private void HandleWont(byte option)
@@ -206,31 +220,48 @@ namespace com.intermec.SmartSystem
 				{
 					inputInt = -1;
 				}
+				catch (ObjectDisposedException)
+				{
+					inputInt = -1;
+				}
 
 				if (inputInt == -1)
 					return;
 
 				byte inputByte = (byte)inputInt;
 
-				switch (currentState)
+				// Answering a negotiation writes to the stream, which fails the same way once the
+				// server has gone or the client is closed.
+				try
 				{
-					case TelnetState.Normal:
-						{
-							HandleNormal(inputByte);
-							break;
-						}
+					switch (currentState)
+					{
+						case TelnetState.Normal:
+							{
+								HandleNormal(inputByte);
+								break;
+							}
 
-					case TelnetState.IAC:
-						{
-							HandleIAC(inputByte);
-							break;
-						}
+						case TelnetState.IAC:
+							{
+								HandleIAC(inputByte);
+								break;
+							}
 						
-					case TelnetState.Void:
-						{
-							HandleVoid(inputByte);
-							break;						    
-						}
+						case TelnetState.Void:
+							{
+								HandleVoid(inputByte);
+								break;						    
+							}
+					}
+				}
+				catch (IOException)
+				{
+					return;
+				}
+				catch (ObjectDisposedException)
+				{
+					return;
 				}
 			}
 		}

@@ -25,12 +25,20 @@ namespace ApHandler.Tests
                 stream.Write(new byte[] { 255, 251, 1, 255, 253, 24 });
                 Assert.Equal(new byte[] { 255, 254, 1, 255, 252, 24 }, Read(stream, 6));
 
-                // TelnetChatter matches only text that arrives after MatchAndSendString is
-                // called, so the device takes a moment before its prompt, as a real one does
+                // a no-op command before the text is skipped. TelnetChatter matches only text
+                // that arrives after MatchAndSendString is called, so the device takes a moment
+                // before its prompt, as a real one does
+                stream.Write(new byte[] { 255, 241 });
                 stream.Write(Encoding.ASCII.GetBytes("Welcome\r\n"));
                 Thread.Sleep(500);
                 stream.Write(Encoding.ASCII.GetBytes("Username: "));
                 Assert.Equal("admin\r\n", Encoding.ASCII.GetString(Read(stream, 7)));
+
+                // the rest of the prompt line doesn't stand in for the next prompt
+                Thread.Sleep(500);
+                Assert.False(stream.DataAvailable, "the password was sent before its prompt");
+                stream.Write(Encoding.ASCII.GetBytes("\r\nPassword: "));
+                Assert.Equal("secret\r\n", Encoding.ASCII.GetString(Read(stream, 8)));
             });
 
             Assert.True(chat.WaitForExit(10000), "the chat did not end when the device closed");
@@ -47,10 +55,24 @@ namespace ApHandler.Tests
 
             Assert.Equal(1, chat.ExitCode);
             Assert.Contains("Timed out waiting for text match: Username:", chat.StandardError.ReadToEnd());
+
+            // a device that hangs up while the program still answers its option requests
+            chat = ChatWithDevice((stream, program) =>
+            {
+                Read(stream, 9);
+                for (int i = 0; i < 200; i++)
+                {
+                    stream.Write(new byte[] { 255, 253, 24 });
+                }
+            });
+
+            Assert.True(chat.WaitForExit(15000), "the chat did not give up");
+            Assert.Equal(1, chat.ExitCode);
+            Assert.Contains("Timed out waiting for text match: Username:", chat.StandardError.ReadToEnd());
         }
 
         /// <summary>
-        /// Starts `telnet 127.0.0.1 Username: admin` against a device on 127.0.0.1:23 that plays
+        /// Starts `telnet 127.0.0.1 Username: admin Password: secret` against a device on 127.0.0.1:23 that plays
         /// its part on the accepted connection, then closes it.
         /// </summary>
         private static Process ChatWithDevice(Action<NetworkStream, Process> device)
@@ -59,7 +81,7 @@ namespace ApHandler.Tests
             listener.Start();
             try
             {
-                Process chat = ProgramProcess.Start("telnet", "127.0.0.1", "Username:", "admin");
+                Process chat = ProgramProcess.Start("telnet", "127.0.0.1", "Username:", "admin", "Password:", "secret");
                 using (TcpClient connection = listener.AcceptTcpClient())
                 {
                     NetworkStream stream = connection.GetStream();
