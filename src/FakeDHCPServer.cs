@@ -518,8 +518,9 @@ namespace com.intermec.SmartSystem
         /// </summary>
         public void StartServer()
         {
-            // The thread object is created once and reused. Start is only called while the thread
-            // is not running, so a second StartServer while serving does nothing.
+            // The thread object is created at the first start and again after each stop. Start is
+            // only called while the thread is not running, so a second StartServer while serving
+            // does nothing.
             if (serverThread == null)
             {
                 serverThread = new Thread(ServerThreadProc);
@@ -542,6 +543,9 @@ namespace com.intermec.SmartSystem
                 // which no further sockets are created.
                 shutdownEvent.Set();
                 serverThread.Join();
+                // A finished thread can't be started again, so the next StartServer makes a new one.
+                serverThread = null;
+                shutdownEvent.Reset();
             }
 		}
 
@@ -613,9 +617,11 @@ namespace com.intermec.SmartSystem
                         } 
                         catch (SocketException se) 
                         { 
+                            s.Close();
                             // this occurs (and is ok) if the socket is already bound to
-                            // the same address
-                            if (se.ErrorCode == (int) WinsockErrors.WSAEADDRINUSE)
+                            // the same address. SocketErrorCode holds the Winsock code on every
+                            // platform.
+                            if ((int) se.SocketErrorCode == (int) WinsockErrors.WSAEADDRINUSE)
                             {
                                 // An address whose port is already taken is skipped rather than
                                 // aborting the whole setup; the other interfaces still get
@@ -648,6 +654,16 @@ namespace com.intermec.SmartSystem
             // It doesn't stop immediately because we want to try
             // to respond to existing requests.
             shutdownEvent.WaitOne();
+
+            // Closing the sockets ends their receives and frees the port. The lock waits until a
+            // packet that is being answered is done.
+            lock (addressAssignmentTable)
+            {
+                foreach (DhcpSocket ds in sockets)
+                {
+                    ds.Dispose();
+                }
+            }
         }
 
 		// need to watch out for when we get destroyed while we are waiting on a callback
@@ -660,7 +676,21 @@ namespace com.intermec.SmartSystem
 			
 			// get more data
             DhcpSocket ds = (DhcpSocket)ar.AsyncState;
-            int bytesReceived=ds.socket.EndReceiveFrom(ar,ref epBlank);
+            int bytesReceived=0;
+            try
+            {
+                bytesReceived=ds.socket.EndReceiveFrom(ar,ref epBlank);
+            }
+            catch (SocketException se)
+            {
+                // A reset error leaves the socket usable: it is re-armed below and the empty
+                // packet is dropped. Any other error, such as the socket being closed by
+                // StopServer, ends its receives.
+                if (se.SocketErrorCode != SocketError.ConnectionReset)
+                {
+                    return;
+                }
+            }
 			
 			// copy out what we received
 			byte[] pDataNew=new byte[bytesReceived];
@@ -670,14 +700,25 @@ namespace com.intermec.SmartSystem
 	
 			// set up for more data 
 			epBlank=ds.endpoint;
-            // The socket is re-armed before processing because ProcessDhcpPacket can block for
-            // several seconds while pinging a zeroconf address. This keeps the socket receiving in
-            // the meantime.
-            ds.socket.BeginReceiveFrom(ds.buffer,0,ds.buffer.Length,SocketFlags.None,
-                                       ref epBlank, new AsyncCallback(ReceiveCallback), ds);
+            try
+            {
+                // The socket is re-armed before processing because ProcessDhcpPacket can block
+                // for several seconds while pinging a zeroconf address. This keeps the socket
+                // receiving in the meantime.
+                ds.socket.BeginReceiveFrom(ds.buffer,0,ds.buffer.Length,SocketFlags.None,
+                                           ref epBlank, new AsyncCallback(ReceiveCallback), ds);
 
- 			// process packet - sends response
-			ProcessDhcpPacket(ds.socket, ds.endpoint, pDataNew);
+                // process packet - sends response. Packets are processed one at a time, because
+                // the tables and classID are shared by every socket's callbacks.
+                lock (addressAssignmentTable)
+                {
+                    ProcessDhcpPacket(ds.socket, ds.endpoint, pDataNew);
+                }
+            }
+            catch (ObjectDisposedException)
+            {
+                // StopServer closed the socket while this packet was being received
+            }
 		}
 
 
@@ -1222,7 +1263,7 @@ namespace com.intermec.SmartSystem
         /// <returns>true if there was no response, false otherwise.</returns>
         private bool CheckZeroConfAddress(IPAddress addr, Random rnd)
         {
-            Ping p = new Ping();
+            using Ping p = new Ping();
             PingOptions options = new PingOptions();
             // A TTL of 2 keeps the probe from travelling beyond the nearby link.
             options.Ttl = 2;

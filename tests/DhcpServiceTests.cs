@@ -108,13 +108,16 @@ namespace ApHandler.Tests
             Assert.Null(Receive(client, 1000));
 
             Send(client, Packet(mac, Discover, null));
+            // asking again while the address is being checked
+            Thread.Sleep(200);
+            Send(client, Packet(mac, Discover, null));
             byte[] offer = Receive(client, 60000);
             Assert.NotNull(offer);
             byte[] address = offer[16..20];
             Assert.Equal(new byte[] { 169, 254 }, address[0..2]);
             AssertReply(offer, Offer, address);
-            // the server saves the assignment just after sending the Offer
-            Thread.Sleep(500);
+            // brings no second Offer; meanwhile the server saves the assignment it sent
+            Assert.Null(Receive(client, 1000));
             return address;
         }
 
