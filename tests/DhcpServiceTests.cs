@@ -108,7 +108,7 @@ namespace ApHandler.Tests
             Assert.Null(Receive(client, 1000));
 
             Send(client, Packet(mac, Discover, null));
-            // asking again while the address is being checked
+            // asking again a moment later, once the server is checking the address,
             Thread.Sleep(200);
             Send(client, Packet(mac, Discover, null));
             byte[] offer = Receive(client, 60000);

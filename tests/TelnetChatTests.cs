@@ -72,8 +72,8 @@ namespace ApHandler.Tests
         }
 
         /// <summary>
-        /// Starts `telnet 127.0.0.1 Username: admin Password: secret` against a device on 127.0.0.1:23 that plays
-        /// its part on the accepted connection, then closes it.
+        /// Starts `telnet 127.0.0.1 Username: admin Password: secret` against a device on
+        /// 127.0.0.1:23 that plays its part on the accepted connection, then closes it.
         /// </summary>
         private static Process ChatWithDevice(Action<NetworkStream, Process> device)
         {
