@@ -62,9 +62,9 @@ namespace com.intermec.SmartSystem
         /// <summary>Hardware revision</summary>
         internal const long colPhysicalHardwareRev = 8;
         /// <summary>Serial number</summary>
-        internal const long colPhysicalSerialNum = 0xb; // 11
+        internal const long colPhysicalSerialNum = 11;
         /// <summary>Model name</summary>
-        internal const long colPhysicalModelName = 0xd; // 13
+        internal const long colPhysicalModelName = 13;
 
         /// <summary>
         /// Blank constructor
