@@ -120,7 +120,7 @@ namespace com.intermec.SmartSystem
             CDot11ClientConfigEntry[] ClientConfigList = null;
             varbind[] varlist = null;
             bool busy;
-            int NPR_RetryInterval = 250;
+            int retryInterval = 250;
 
             context = new SnmpContext(ipaddress, SnmpContextBasisFace_Fields.DEFAULT_PORT);
             context.Community = community;
@@ -143,7 +143,7 @@ namespace com.intermec.SmartSystem
                     busy = true;
                     // Reset for every row so one slow row does not make later rows start from a
                     // long interval.
-                    NPR_RetryInterval = 250;
+                    retryInterval = 250;
                     while (busy)
                     {
                         try
@@ -152,7 +152,7 @@ namespace com.intermec.SmartSystem
                             // PDU type 2 is a GetNext request, so each response returns the row
                             // after the OIDs sent, which is what drives the row-by-row walk.
                             block.PduType = 2;
-                            block.RetryIntervals = new int[] { NPR_RetryInterval };
+                            block.RetryIntervals = new int[] { retryInterval };
  
                             // The eight columns are sent in the same order they are read back
                             // below, so varlist[j] matches oidList[j].
@@ -174,8 +174,8 @@ namespace com.intermec.SmartSystem
                             // Each failed attempt widens the single retry interval by 250 ms,
                             // starting from 250, so about thirteen further attempts (500 up to
                             // 3500 ms) are made before giving up.
-                            NPR_RetryInterval = NPR_RetryInterval + 250; // Increase the retry interval by 250 milliseconds
-                            if (NPR_RetryInterval > 3500) // Arbitary time out close to but less than WFM ST Interval of 4000 ms.
+                            retryInterval = retryInterval + 250; // Increase the retry interval by 250 milliseconds
+                            if (retryInterval > 3500) // Arbitary time out close to but less than WFM ST Interval of 4000 ms.
                             {
                                 busy = false;
                                 throw le;
