@@ -117,7 +117,7 @@ namespace com.intermec.SmartSystem
 				case (byte)TelnetSpecial.IAC:
 					{
 						//Escaped data byte 255
-						currentLine.Append((char)ASCIIEncoding.Unicode.GetBytes("ÿ")[0]);
+						currentLine.Append((char)b);
 						RevertState();
 						break;
 					}
