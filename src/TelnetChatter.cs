@@ -273,25 +273,25 @@ namespace com.intermec.SmartSystem
 
 		private void SendDo(byte option)
 		{
-			byte[] sendBytes = { 0xff, 0xfd, option };
+			byte[] sendBytes = { (byte)TelnetSpecial.IAC, (byte)TelnetSpecial.DO, option };
 			telnetStream.Write(sendBytes, 0, sendBytes.Length);
 		}
 
 		private void SendDont(byte option)
 		{
-			byte[] sendBytes = { 0xff, 0xfe, option };
+			byte[] sendBytes = { (byte)TelnetSpecial.IAC, (byte)TelnetSpecial.DONT, option };
 			telnetStream.Write(sendBytes, 0, sendBytes.Length);
 		}
 
 		private void SendWill(byte option)
 		{
-			byte[] sendBytes = { 0xff, 0xfb, option };
+			byte[] sendBytes = { (byte)TelnetSpecial.IAC, (byte)TelnetSpecial.WILL, option };
 			telnetStream.Write(sendBytes, 0, sendBytes.Length);
 		}
 
 		private void SendWont(byte option)
 		{
-			byte[] sendBytes = { 0xff, 0xfc, option };
+			byte[] sendBytes = { (byte)TelnetSpecial.IAC, (byte)TelnetSpecial.WONT, option };
 			telnetStream.Write(sendBytes, 0, sendBytes.Length);
 		}
 
