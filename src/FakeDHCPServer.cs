@@ -1139,7 +1139,7 @@ namespace com.intermec.SmartSystem
         {
             // Fixed three-byte form: type, length 1, value. Used for the message type.
             optionsStream.WriteByte((byte)optionType);
-            optionsStream.WriteByte((byte)1);
+            optionsStream.WriteByte(1);
             optionsStream.WriteByte(value);
         }
 
@@ -1169,7 +1169,7 @@ namespace com.intermec.SmartSystem
             // Writes the value big-endian (network order) as RFC 2132 requires. For example,
             // 0x0001_0203 is written as 4, 0, 1, 2, 3 after the type byte.
             optionsStream.WriteByte((byte)optionType);
-            optionsStream.WriteByte((byte)4);
+            optionsStream.WriteByte(4);
             optionsStream.WriteByte((byte)((value >> 24) & 0xFF));
             optionsStream.WriteByte((byte)((value >> 16) & 0xFF));
             optionsStream.WriteByte((byte)((value >> 8) & 0xFF));
