@@ -1211,7 +1211,6 @@ namespace com.intermec.SmartSystem
             // the same for the same hardware address on every run.
             byte p1 = 0, p2 = 0;
             int n = 0;
-            int mask = 0x1;
             bool addrIsFree = false;
             IPAddress addr = null;
 
