@@ -734,7 +734,7 @@ namespace com.intermec.SmartSystem
 			}
 			
 			// verify the DHCP cookie.
-			for (int i=0; i < 4; i++)
+			for (int i=0; i < DhcpOptionsCookie.Length; i++)
 			{
 				if(buffer[i+ncheck]!=DhcpOptionsCookie[i])
 				{
@@ -912,7 +912,7 @@ namespace com.intermec.SmartSystem
                                 out DhcpMessageTypes messageType, out byte[] serverID, out byte[] clientID, out byte[] classID)
 		{
 			// Options start right after the fixed header and the four cookie bytes.
-			int nOffset = Marshal.SizeOf(typeof(DhcpPacket)) + 4;
+			int nOffset = Marshal.SizeOf(typeof(DhcpPacket)) + DhcpOptionsCookie.Length;
 			byte[] optionsData=null;
 			byte optionType=0;
 			int optionLength=0;
