@@ -557,15 +557,10 @@ namespace com.intermec.SmartSystem
         /// </summary>
 		private void ServerThreadProc()
 		{
-            // readSockets only ever holds the shutdown event; receiving is callback-driven, not
-            // done by waiting on handles.
-            List<WaitHandle> readSockets = new List<WaitHandle>();
             List<DhcpSocket> sockets = new List<DhcpSocket>();
 
             // get this machine's network interfaces
             NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-		
-            readSockets.Add(shutdownEvent);
 
             // we need to create a socket for each network interface because we could get
             // requests coming in on each one.
@@ -916,7 +911,6 @@ namespace com.intermec.SmartSystem
 			byte[] optionsData=null;
 			byte optionType=0;
 			int optionLength=0;
-            int nDhcpOptionsFound = 0;
 
             serverID = null;
             clientID = null;
@@ -964,8 +958,6 @@ namespace com.intermec.SmartSystem
 
 				optionsData=new byte[optionLength];
 				Array.Copy(buffer, n + 2, optionsData, 0, optionLength);
-				// Counted but never read.
-				nDhcpOptionsFound++;
 
 				// jump past length of args
 				n += (optionLength + 1);
