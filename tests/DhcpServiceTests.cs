@@ -79,8 +79,6 @@ namespace ApHandler.Tests
 
                 Send(client, Packet(mac, Request, ServerAddress));
                 AssertReply(Receive(client, 5000), Ack, address);
-                // the server marks the client acknowledged just after sending the Ack
-                Thread.Sleep(500);
 
                 // an acknowledged client that asks again is offered its address by broadcast
                 Send(client, Packet(mac, Discover, null));
@@ -208,8 +206,6 @@ namespace ApHandler.Tests
 
         private static void StopServer(Process server)
         {
-            // let the server finish saving what its last reply assigned
-            Thread.Sleep(500);
             server.StandardInput.WriteLine();
             Assert.True(server.WaitForExit(10000), "the server did not stop");
             Assert.Equal(0, server.ExitCode);
